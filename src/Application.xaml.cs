@@ -122,9 +122,12 @@ namespace Volt
             {
                 if (args[i].ToLower().StartsWith("/l:"))
                 {
-                    // An unparsable /L: value leaves targetLoudness at 0, because TryParse sets
-                    // its out parameter to zero on failure, not back to -23.
-                    float.TryParse(args[i].Substring("/l:".Length), out targetLoudness);
+                    // An unparsable /L: value leaves the default.
+                    float loudness;
+                    if (float.TryParse(args[i].Substring("/l:".Length), out loudness))
+                    {
+                        targetLoudness = loudness;
+                    }
                     break;
                 }
             }

@@ -1136,7 +1136,7 @@ namespace Volt.Models
                             }
                             // The lower bound start keeps a new split strictly after the previous
                             // split, so regions never have zero or negative width.
-                            for (int j = siIndex; j >= start; --j)
+                            for (int j = siIndex - 1; j >= start; --j)
                             {
                                 if (this._peaks[j] >= silentGain)
                                 {
@@ -1438,9 +1438,9 @@ namespace Volt.Models
         public bool SetMaxGain()
         {
             float gain = 1 / this.GetMaxGain() - WaveModel.Config.MaxGainAllowance;
-            // A result below 1 is raised to 1 for a single region, or when any region is boosted.
+            // A result below 1 is raised to 1 for a single region, or when no region is boosted.
             // This leaves a peak above 1 possible in those cases.
-            if (gain < 1 && (this.Regions.Count == 1 || this.Regions.Where(x => x.Gain > 1).Any()))
+            if (gain < 1 && (this.Regions.Count == 1 || !this.Regions.Where(x => x.Gain > 1).Any()))
             {
                 gain = 1;
             }

@@ -1,5 +1,4 @@
 using FrameworkLibrary.Components;
-using FrameworkLibrary.Libraries;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using FrameworkLibrary.Libraries;
 using System.Windows;
 using System.Windows.Input;
 

@@ -730,6 +730,10 @@ namespace Volt.Views
             Filename = string.Empty;
             Reference = null;
 
+            // The history belongs to the cleared list, as Save empties it.
+            _backupDatas.Clear();
+            _backupIndex = -1;
+
             SetIsEdited(false);
 
             _lastPlayingFile = string.Empty;
@@ -1201,10 +1205,9 @@ namespace Volt.Views
                     foreach (WaveModel.RegionData r in model.Regions)
                     {
                         oldDatas.Last().Add(new WaveModel.RegionData(r));
-                        // The redo snapshot has one default RegionData per old region, so its
-                        // count matches the old list.
-                        newDatas.Last().Add(new WaveModel.RegionData());
                     }
+                    // The redo snapshot is the single full-width region that ClearRegions leaves.
+                    newDatas.Last().Add(new WaveModel.RegionData());
 
                     model.ClearRegions();
                 }
@@ -2777,7 +2780,7 @@ namespace Volt.Views
 
             if (_dragging == true)
             {
-                var nowPoint = e.GetPosition(listview);
+                var nowPoint = e.GetPosition(this);
 
                 if (Math.Abs(_mouseDownPoint.X - nowPoint.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(_mouseDownPoint.Y - nowPoint.Y) > SystemParameters.MinimumVerticalDragDistance)
                 {

@@ -698,7 +698,9 @@ namespace Volt.Views
                         this.EditMode = EditModes.None;
                         Application.Current.MainWindow.Cursor = null;
 
+                        _model.RegionEditStart();
                         _model.SetSplitPoint(i, p);
+                        _model.RegionEditEnd();
                     };
 
                     // バー直接削除イベントハンドラ
@@ -940,7 +942,9 @@ namespace Volt.Views
                     mi.Header = "R_eset All Region Gain";
                     mi.Click += (s, ee) =>
                     {
+                        Model.RegionEditStart();
                         Model.ResetAllRegionGain();
+                        Model.RegionEditEnd();
                     };
                     menu.Items.Add(mi);
 
