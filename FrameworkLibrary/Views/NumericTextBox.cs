@@ -20,13 +20,14 @@ namespace FrameworkLibrary.Views
             set
             {
                 _value = value;
-                this.Text = value.ToString();
+                // Rounded for display, so a float such as 0.01f does not show as 0.00999999977.
+                this.Text = value.ToString("0.####");
             }
         }
 
         public NumericTextBox()
         {
-            this.Text = _value.ToString();
+            this.Value = 0;
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -56,7 +57,7 @@ namespace FrameworkLibrary.Views
                     ValueInputed(this, EventArgs.Empty);
             }
             else
-                this.Text = _value.ToString();
+                this.Value = _value;
         }
     }
 }
