@@ -412,9 +412,10 @@ namespace FrameworkLibrary.Components
                 write(buffer, read);
                 done += read / channels;
 
-                if (worker != null && percent != (int)(done * 100 / total))
+                int newPercent = (int)(done * 100 / total);
+                if (worker != null && percent != newPercent)
                 {
-                    percent = (int)(done * 100 / total);
+                    percent = newPercent;
                     worker.ReportProgress(percent);
                 }
             }

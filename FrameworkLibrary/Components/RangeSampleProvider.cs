@@ -118,6 +118,19 @@ namespace FrameworkLibrary.Components
             _source.Position = _position;
         }
 
+        /// <summary>
+        /// Goes on at the start of range index; past the last range nothing is read.
+        /// </summary>
+        private void EnterRange(int index)
+        {
+            _rangeIndex = index;
+            if (_rangeIndex < _ranges.Count)
+            {
+                _position = _ranges[_rangeIndex].RangeStart;
+                _source.Position = _position;
+            }
+        }
+
         public int Read(float[] buffer, int offset, int count)
         {
             lock (_lock)
@@ -140,9 +153,7 @@ namespace FrameworkLibrary.Components
                             break;
 
                         doneAtWrap = done;
-                        _rangeIndex = 0;
-                        _position = _ranges[0].RangeStart;
-                        _source.Position = _position;
+                        this.EnterRange(0);
                     }
 
                     BassManager.PlayRangeData range = _ranges[_rangeIndex];
@@ -158,14 +169,7 @@ namespace FrameworkLibrary.Components
 
                     // The range is over at its end, or where the file ends early.
                     if (read < want || _position > range.RangeEnd)
-                    {
-                        _rangeIndex++;
-                        if (_rangeIndex < _ranges.Count)
-                        {
-                            _position = _ranges[_rangeIndex].RangeStart;
-                            _source.Position = _position;
-                        }
-                    }
+                        this.EnterRange(_rangeIndex + 1);
                 }
 
                 return done * channels;
