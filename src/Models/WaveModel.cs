@@ -424,8 +424,9 @@ namespace Volt.Models
                         // means loading and shows progress.
                         if (this._hasWave == true)
                         {
-                            this.UpdateWaveBitmap();
-                            this.UpdateLoudnessBrush();
+                            // The peaks are there now, so the region loudness rates (0 for regions
+                            // loaded from a project) are computed before the wave and brushes.
+                            this.UpdateRegionVisual(true);
                             this.WaveVisibility = Visibility.Visible;
                             this.ProgressVisibility = Visibility.Collapsed;
                             this.OnPropertyChanged("WaveBitmap");
