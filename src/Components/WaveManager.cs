@@ -112,11 +112,10 @@ namespace Volt.Components
             StartTransaction();
 
             // 1. databaseWorker가 바쁠때
-            if (IsBusy)
+            if (_databaseWorker.IsBusy)
             {
-                // While any worker is busy, the model waits in the temp list. The database
-                // worker's completion handler or an analyze worker's completion handler picks it
-                // up.
+                // While the database worker is busy, the model waits in the temp list. The
+                // database worker's completion handler picks it up.
                 _waveTempModels.Add(model);
             }
             // 2. databaseWorker가 바쁘지 않을 때.
@@ -387,7 +386,9 @@ namespace Volt.Components
 
         private static void OptimizeDatabase()
         {
-            if (IsBusy)
+            // Without an open connection (Open failed, or Close ran before) there is nothing to
+            // clean.
+            if (IsBusy || _sqlConnection == null || _sqlConnection.State != System.Data.ConnectionState.Open)
                 return;
 
             // Cutoff in FILETIME ticks. With CacheClearDays 30, rows whose AddDate is more than 30
@@ -416,7 +417,9 @@ namespace Volt.Components
                 _sqlCommand.ExecuteNonQuery();
 
                 // VACUUM rebuilds the file to reclaim space from the deleted rows, so it runs only
-                // after a deletion.
+                // after a deletion. It cannot run inside a transaction, so the shared one is
+                // committed first.
+                EndTransaction();
                 _sqlCommand.CommandText = "VACUUM";
                 _sqlCommand.ExecuteNonQuery();
             }
@@ -751,6 +754,7 @@ namespace Volt.Components
             {
                 if (((BackgroundWorker)sender).CancellationPending)
                 {
+                    BassManager.FreeStreamHandle(decodeHandle);
                     e.Cancel = true;
                     return;
                 }
@@ -918,7 +922,8 @@ namespace Volt.Components
             // 에러가 아닐경우
             if (!e.Cancelled)
             {
-                WaveModel resultModel = e.Result as WaveModel;
+                // Result throws when the analysis failed; such a run has no model to store.
+                WaveModel resultModel = e.Error == null ? e.Result as WaveModel : null;
 
                 if (resultModel != null)
                 {

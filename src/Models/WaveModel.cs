@@ -1735,8 +1735,9 @@ namespace Volt.Models
             this.UpdateLoudnessBrush();
             this.UpdateTextBrush();
 
-            // A layout change rebuilds the stream ranges. A gain-only change updates range gains
-            // by region index, which assumes one range per region.
+            // A layout change rebuilds the stream ranges. A gain-only change updates the range
+            // gains in the order of the ranges that play, which leave out regions outside the
+            // play range.
             if (this.IsPlaying)
             {
                 if (updateRegionLoudnessRate)
@@ -1745,9 +1746,10 @@ namespace Volt.Models
                 }
                 else
                 {
-                    for (int i = 0; i < this.Regions.Count; ++i)
+                    List<BassManager.PlayRangeData> ranges = this.GetPlayRangeDatas(false);
+                    for (int i = 0; i < ranges.Count; ++i)
                     {
-                        BassManager.SetRangeGain(BassManager.DefaultStreamHandle, i, this.Regions[i].Gain * this.Gain);
+                        BassManager.SetRangeGain(BassManager.DefaultStreamHandle, i, ranges[i].RangeGain);
                     }
                 }
             }

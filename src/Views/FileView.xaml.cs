@@ -939,7 +939,10 @@ namespace Volt.Views
         public void SetSelectedToReference()
         {
             //時間の等しいファイルがあればヘッダーを表示
-            if (SelectedCount == 1)
+            // A new model is built from the filename, so the reference is separate from the list
+            // entry and gain changes do not affect each other. The panel shows only when its info
+            // could be read.
+            if (SelectedCount == 1 && _referenceData.SetReference(SelectedModel.Filename) == true)
             {
                 referenceListView.Visibility = Visibility.Visible;
 
@@ -947,10 +950,6 @@ namespace Volt.Views
                 dummyStyle.Setters.Add(new Setter(ListView.VisibilityProperty, Visibility.Collapsed));
 
                 gridview.ColumnHeaderContainerStyle = dummyStyle;
-
-                // A new model is built from the filename, so the reference is separate from the
-                // list entry and gain changes do not affect each other.
-                _referenceData.SetReference(SelectedModel.Filename);
             }
         }
 

@@ -528,7 +528,10 @@ namespace Volt.Views
             // マウスがイベント発生元の領域外に移動したときのイベントハンドラ
             this.image.MouseLeave += (s, e) =>
             {
-                this.Model.HooverBarPixel = -1;
+                if (this.Model != null)
+                {
+                    this.Model.HooverBarPixel = -1;
+                }
                 _outside = true;
 
                 // During a gain drag the timer keeps running after the pointer leaves the image,
