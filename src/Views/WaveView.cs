@@ -358,12 +358,6 @@ namespace Volt.Views
                             _canvas.Children.Add(Bar);
                             _canvas.Children.Add(Head);
                         }
-                        
-                        if (Bar.Parent != _canvas)
-                        {
-                            _canvas.Children.Add(Bar);
-                            _canvas.Children.Add(Head);
-                        }
                     }
                     else
                     {
@@ -418,7 +412,7 @@ namespace Volt.Views
         private bool _mouseRightDragging;
         private bool _mouseRightDown = false;
         private bool _ignoreContextMenuPopup = false;
-        private int _tarGetRegionIndex = -1;
+        private int _targetRegionIndex = -1;
         private float _baseGain = 1;
         private bool _outside = true;
 
@@ -618,8 +612,8 @@ namespace Volt.Views
                     // pixel moved upward adds 0.05 to the linear gain stored at press time. For
                     // example, a base gain of 1.0 dragged up 20 px becomes 2.0, and dragged down
                     // 10 px becomes 0.5. Nothing here clamps the value.
-                    this.Model.SetRegionGain(_tarGetRegionIndex, (float)(_baseGain + (_mouseDownPoint.Y - Mouse.GetPosition(this.image).Y) * 0.05));
-                    _tooltip.Content = FrameworkLibrary.Components.Utility.GetDecibel(Model.GetRegionGain(_tarGetRegionIndex)).ToString("0.00") + " dB";
+                    this.Model.SetRegionGain(_targetRegionIndex, (float)(_baseGain + (_mouseDownPoint.Y - Mouse.GetPosition(this.image).Y) * 0.05));
+                    _tooltip.Content = FrameworkLibrary.Components.Utility.GetDecibel(Model.GetRegionGain(_targetRegionIndex)).ToString("0.00") + " dB";
                     return;
                 }
                 else
@@ -809,7 +803,7 @@ namespace Volt.Views
                     Model.RegionEditStart();
                     this.EditMode = EditModes.ChangeRangeGain;
                     _tooltip.IsOpen = true;
-                    _tooltip.Content = FrameworkLibrary.Components.Utility.GetDecibel(Model.GetRegionGain(_tarGetRegionIndex)).ToString("0.00") + " dB";
+                    _tooltip.Content = FrameworkLibrary.Components.Utility.GetDecibel(Model.GetRegionGain(_targetRegionIndex)).ToString("0.00") + " dB";
                     IsRegionGainChanging = true;
                 }
             }
@@ -826,7 +820,7 @@ namespace Volt.Views
             // for later handlers.
             this.EditMode = EditModes.None;
             _mouseDownPoint = e.GetPosition(this.image);
-            _tarGetRegionIndex = this.Model.GetRegionIndex((int)_mouseDownPoint.X);
+            _targetRegionIndex = this.Model.GetRegionIndex((int)_mouseDownPoint.X);
 
             if (e.ClickCount == 1)
             {
@@ -867,7 +861,7 @@ namespace Volt.Views
         private void image_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             this.EditMode = EditModes.None;
-            _tarGetRegionIndex = -1;                
+            _targetRegionIndex = -1;                
         }
 
         /// <summary>
@@ -880,7 +874,7 @@ namespace Volt.Views
             // Release is ignored unless a matching right press was recorded on an editable model.
             if ( _model == null || _model.IsReference || !_mouseRightDown ) { return; }
 
-            _tarGetRegionIndex = -1;
+            _targetRegionIndex = -1;
             _mouseRightDown = false;
 
             // A completed gain drag ends the edit and suppresses the context menu.
@@ -983,12 +977,12 @@ namespace Volt.Views
             // Gain dragging is enabled only when there are at least two regions.
             if (this.Model.Regions.Count > 1)
             {
-                _tarGetRegionIndex = Model.GetRegionIndex((int)_mouseDownPoint.X);
+                _targetRegionIndex = Model.GetRegionIndex((int)_mouseDownPoint.X);
                 // GetRegionIndex returns -1 when no region is under the pointer, and the base gain
                 // is then left unchanged.
-                if (_tarGetRegionIndex != -1)
+                if (_targetRegionIndex != -1)
                 {
-                    _baseGain = Model.Regions[_tarGetRegionIndex].Gain;
+                    _baseGain = Model.Regions[_targetRegionIndex].Gain;
                 }
 
                 if (e.ClickCount == 1)
