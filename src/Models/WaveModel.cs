@@ -1105,7 +1105,7 @@ namespace Volt.Models
             int siIndex = -1;
             // The first qualifying peak only marks the start of sound, so no split is placed
             // before it.
-            bool isPeaked = true;
+            bool isFirstPeak = true;
             for (int i = 1; i < this._peaks.Length; ++i)
             {
                 // サイレントの終了を探す
@@ -1119,9 +1119,9 @@ namespace Volt.Models
                     if (this._peaks[i] > peakGain && siIndex != -1)
                     {
                         // 先頭のピークは無視する
-                        if (isPeaked)
+                        if (isFirstPeak)
                         {
-                            isPeaked = false;
+                            isFirstPeak = false;
                         }
                         else
                         {
@@ -1220,19 +1220,19 @@ namespace Volt.Models
             foreach (RegionData region in this.Regions)
             {
                 float factor = 0;
-                int num = 0;
+                int count = 0;
                 for (int i = region.Start; i <= region.End; ++i)
                 {
                     if (this._peaks[i] >= PEAKGAIN)
                     {
                         factor += this._peaks[i];
-                        ++num;
+                        ++count;
                     }
                 }
                 // ラウドネスを求める
-                if (num != 0)
+                if (count != 0)
                 {
-                    factors.Add(factor / num);
+                    factors.Add(factor / count);
                     min = Math.Min(min, factors.Last());
                 }
                 // 意味のあるサンプルが含まれない区画は0としておく
@@ -1477,10 +1477,10 @@ namespace Volt.Models
             {
                 // The peak of a pixel is the largest absolute value over both extremes and both
                 // channels. For example, max 0.3 and min -0.6 give 0.6.
-                this._peaks[i] = (float)Math.Max(this.WaveLeftMaxs[i], Math.Abs(this.WaveLeftMins[i]));
+                this._peaks[i] = Math.Max(this.WaveLeftMaxs[i], Math.Abs(this.WaveLeftMins[i]));
                 if (this.ChannelCount == 2)
                 {
-                    this._peaks[i] = (float)Math.Max(this._peaks[i], Math.Max(this.WaveRightMaxs[i], Math.Abs(this.WaveRightMins[i])));
+                    this._peaks[i] = Math.Max(this._peaks[i], Math.Max(this.WaveRightMaxs[i], Math.Abs(this.WaveRightMins[i])));
                 }
                 this._peakTotal += this._peaks[i];
             }
@@ -1540,12 +1540,12 @@ namespace Volt.Models
 
             if (this.PlayStart != start || this.PlayEnd != end)
             {
-                RegionData oldg = new RegionData();
-                RegionData newg = new RegionData();
-                oldg.Start = this.PlayStart;
-                oldg.End = this.PlayEnd;
-                newg.Start = start;
-                newg.End = end;
+                RegionData oldRange = new RegionData();
+                RegionData newRange = new RegionData();
+                oldRange.Start = this.PlayStart;
+                oldRange.End = this.PlayEnd;
+                newRange.Start = start;
+                newRange.End = end;
 
                 this.PlayStart = start;
                 this.PlayEnd = end;
@@ -1561,7 +1561,7 @@ namespace Volt.Models
                 {
                     if (this.PlayRangeChanged != null)
                     {
-                        this.PlayRangeChanged(this, oldg, newg);
+                        this.PlayRangeChanged(this, oldRange, newRange);
                     }
                 }
 
@@ -1767,19 +1767,19 @@ namespace Volt.Models
 				int nWidth = _waveBitmap.PixelWidth;
 				int nHeight = _waveBitmap.PixelHeight;
 				// With one byte per pixel the stride is the row length in pixels. Row j, column n
-				// is at j * sidx + n.
-				int sidx = _waveBitmap.BackBufferStride / sizeof(byte);
+				// is at j * stride + n.
+				int stride = _waveBitmap.BackBufferStride / sizeof(byte);
 
 				_waveBitmap.Lock();
 
 				byte* pBits = (byte*)_waveBitmap.BackBuffer;
 				// Writing -1 as sbyte stores byte 255 in every pixel. Later passes treat index 255
 				// as empty background.
-				for (int j = 0; j < nHeight * sidx; ++j)
+				for (int j = 0; j < nHeight * stride; ++j)
 				{
 					*(sbyte*)(pBits + j) = -1;    // 255 -> white
 				}
-                int lexp = 0, lact = 0, rexp = 0, ract = 0;
+                int leftTop = 0, leftBottom = 0, rightTop = 0, rightBottom = 0;
 
                 RegionData r = null;
                 for (int n = 0; n < nWidth; ++n)
@@ -1863,46 +1863,46 @@ namespace Volt.Models
 
                         // Rows grow downward, so the positive peak gives the smaller row index.
                         // The negative peak gives the larger one.
-                        lexp = WaveModel.Config.StereoLeftCenterIndex - (int)totalLeftMaxValue;
-                        lact = WaveModel.Config.StereoLeftCenterIndex - (int)totalLeftMinValue;
-                        rexp = WaveModel.Config.StereoRightCenterIndex - (int)totalRightMaxValue;
-                        ract = WaveModel.Config.StereoRightCenterIndex - (int)totalRightMinValue;
+                        leftTop = WaveModel.Config.StereoLeftCenterIndex - (int)totalLeftMaxValue;
+                        leftBottom = WaveModel.Config.StereoLeftCenterIndex - (int)totalLeftMinValue;
+                        rightTop = WaveModel.Config.StereoRightCenterIndex - (int)totalRightMaxValue;
+                        rightBottom = WaveModel.Config.StereoRightCenterIndex - (int)totalRightMinValue;
                         // Clamping keeps gain above 1 inside its own band. Stereo rows stay within
                         // 2 to 14 and 18 to 30, and mono rows within 2 to 30, so the two channels
                         // never overlap.
-                        if (lexp < WaveModel.Config.StereoLeftCenterIndex - WaveModel.Config.StereoWaveMax)
+                        if (leftTop < WaveModel.Config.StereoLeftCenterIndex - WaveModel.Config.StereoWaveMax)
                         {
-                            lexp = WaveModel.Config.StereoLeftCenterIndex - WaveModel.Config.StereoWaveMax;
+                            leftTop = WaveModel.Config.StereoLeftCenterIndex - WaveModel.Config.StereoWaveMax;
                         }
-                        if (lact > WaveModel.Config.StereoLeftCenterIndex + WaveModel.Config.StereoWaveMax)
+                        if (leftBottom > WaveModel.Config.StereoLeftCenterIndex + WaveModel.Config.StereoWaveMax)
                         {
-                            lact = WaveModel.Config.StereoLeftCenterIndex + WaveModel.Config.StereoWaveMax;
+                            leftBottom = WaveModel.Config.StereoLeftCenterIndex + WaveModel.Config.StereoWaveMax;
                         }
-                        if (rexp < WaveModel.Config.StereoRightCenterIndex - WaveModel.Config.StereoWaveMax)
+                        if (rightTop < WaveModel.Config.StereoRightCenterIndex - WaveModel.Config.StereoWaveMax)
                         {
-                            rexp = WaveModel.Config.StereoRightCenterIndex - WaveModel.Config.StereoWaveMax;
+                            rightTop = WaveModel.Config.StereoRightCenterIndex - WaveModel.Config.StereoWaveMax;
                         }
-                        if (ract > WaveModel.Config.StereoRightCenterIndex + WaveModel.Config.StereoWaveMax)
+                        if (rightBottom > WaveModel.Config.StereoRightCenterIndex + WaveModel.Config.StereoWaveMax)
                         {
-                            ract = WaveModel.Config.StereoRightCenterIndex + WaveModel.Config.StereoWaveMax;
+                            rightBottom = WaveModel.Config.StereoRightCenterIndex + WaveModel.Config.StereoWaveMax;
                         }
 
                         // The centre row is skipped here because the horizontal line pass paints
                         // it afterwards.
-                        for (int i = lexp; i <= lact; ++i)
+                        for (int i = leftTop; i <= leftBottom; ++i)
                         {
                             if (i != WaveModel.Config.StereoLeftCenterIndex)
                             {
-                                int lindex = i * sidx + n;
+                                int lindex = i * stride + n;
                                 *(pBits + lindex) = color;
                             }
                         }
 
-                        for (int i = rexp; i <= ract; ++i)
+                        for (int i = rightTop; i <= rightBottom; ++i)
                         {
                             if (i != WaveModel.Config.StereoRightCenterIndex)
                             {
-                                int rindex = i * sidx + n;
+                                int rindex = i * stride + n;
                                 *(pBits + rindex) = color;
                             }
                         }
@@ -1939,21 +1939,21 @@ namespace Volt.Models
 
                         // Mono uses the full height around row 16, with MonoWaveMax 14 rows each
                         // way.
-                        lexp = WaveModel.Config.CenterIndex - (int)totalMaxValue;
-                        lact = WaveModel.Config.CenterIndex - (int)totalMinValue;
-                        if (lexp < WaveModel.Config.CenterIndex - WaveModel.Config.MonoWaveMax)
+                        leftTop = WaveModel.Config.CenterIndex - (int)totalMaxValue;
+                        leftBottom = WaveModel.Config.CenterIndex - (int)totalMinValue;
+                        if (leftTop < WaveModel.Config.CenterIndex - WaveModel.Config.MonoWaveMax)
                         {
-                            lexp = WaveModel.Config.CenterIndex - WaveModel.Config.MonoWaveMax;
+                            leftTop = WaveModel.Config.CenterIndex - WaveModel.Config.MonoWaveMax;
                         }
-                        if (lact > WaveModel.Config.CenterIndex + WaveModel.Config.MonoWaveMax)
+                        if (leftBottom > WaveModel.Config.CenterIndex + WaveModel.Config.MonoWaveMax)
                         {
-                            lact = WaveModel.Config.CenterIndex + WaveModel.Config.MonoWaveMax;
+                            leftBottom = WaveModel.Config.CenterIndex + WaveModel.Config.MonoWaveMax;
                         }
-                        for (int i = lexp; i <= lact; ++i)
+                        for (int i = leftTop; i <= leftBottom; ++i)
                         {
                             if (i != WaveModel.Config.CenterIndex)
                             {
-                                int lindex = i * sidx + n;
+                                int lindex = i * stride + n;
                                 *(pBits + lindex) = color;
                             }
                         }
@@ -1961,7 +1961,7 @@ namespace Volt.Models
                 }
 
                 // 縁取りを行う
-                for (int i = sidx; i < nWidth * nHeight - sidx; ++i)
+                for (int i = stride; i < nWidth * nHeight - stride; ++i)
                 {
                     // Only background pixels next to a drawn pixel become edge colour. Neighbours
                     // that are already edge colour are ignored, so the outline stays one pixel
@@ -1970,8 +1970,8 @@ namespace Volt.Models
                     {
                         if ((*(pBits + (i - 1)) != 255 && *(pBits + (i - 1)) != WaveModel.Config.EdgeColorIndex) ||
                             (*(pBits + (i + 1)) != 255 && *(pBits + (i + 1)) != WaveModel.Config.EdgeColorIndex) ||
-                            (*(pBits + (i - sidx)) != 255 && *(pBits + (i - sidx)) != WaveModel.Config.EdgeColorIndex) ||
-                            (*(pBits + (i + sidx)) != 255 && *(pBits + (i + sidx)) != WaveModel.Config.EdgeColorIndex))
+                            (*(pBits + (i - stride)) != 255 && *(pBits + (i - stride)) != WaveModel.Config.EdgeColorIndex) ||
+                            (*(pBits + (i + stride)) != 255 && *(pBits + (i + stride)) != WaveModel.Config.EdgeColorIndex))
                         {
                             *(pBits + i) = WaveModel.Config.EdgeColorIndex;
                         }
@@ -1985,10 +1985,10 @@ namespace Volt.Models
                     // two stereo bands at row 16.
                     if (this.ChannelCount == 2)
                     {
-                        *(pBits + (WaveModel.Config.StereoLeftCenterIndex * sidx + i)) = Utility.GetColor256Index(Colors.WhiteSmoke);
-                        *(pBits + (WaveModel.Config.StereoRightCenterIndex * sidx + i)) = Utility.GetColor256Index(Colors.WhiteSmoke);
+                        *(pBits + (WaveModel.Config.StereoLeftCenterIndex * stride + i)) = Utility.GetColor256Index(Colors.WhiteSmoke);
+                        *(pBits + (WaveModel.Config.StereoRightCenterIndex * stride + i)) = Utility.GetColor256Index(Colors.WhiteSmoke);
                     }
-                    *(pBits + (WaveModel.Config.CenterIndex * sidx + i)) = Utility.GetColor256Index(Colors.LightGray);
+                    *(pBits + (WaveModel.Config.CenterIndex * stride + i)) = Utility.GetColor256Index(Colors.LightGray);
                 }
 
                 // 境界線を入れておく
@@ -2000,7 +2000,7 @@ namespace Volt.Models
                     {
                         for (int j = 0; j < WaveModel.Config.WaveHeight; ++j)
                         {
-                            int index = j * sidx + this.Regions[i].Start;
+                            int index = j * stride + this.Regions[i].Start;
                             *(pBits + index) = WaveModel.Config.PositionBarColorIndex;
                         }
                     }
@@ -2013,7 +2013,7 @@ namespace Volt.Models
                     // setter maps everything else to -1.
                     for (int j = 0; j < WaveModel.Config.WaveHeight; ++j)
                     {
-                        int index = j * sidx + this._hooverBarPixel;
+                        int index = j * stride + this._hooverBarPixel;
                         *(pBits + index) = WaveModel.Config.HooverBarColorIndex;
                     }
                 }
@@ -2022,14 +2022,14 @@ namespace Volt.Models
                 for (int i = 0; i < WaveModel.Config.WaveWidth; ++i)
                 {
                     *(pBits + i) = WaveModel.Config.FrameColorIndex;
-                    *(pBits + (i + (nHeight - 1) * sidx)) = WaveModel.Config.FrameColorIndex;
+                    *(pBits + (i + (nHeight - 1) * stride)) = WaveModel.Config.FrameColorIndex;
                 }
                 // The frame is painted last, so it overwrites split bars, the hover line and the
                 // edge on the border rows and columns.
                 for (int i = 0; i < WaveModel.Config.WaveHeight; ++i)
                 {
-                    *(pBits + (sidx * i)) = WaveModel.Config.FrameColorIndex;
-                    *(pBits + (sidx * i + (WaveModel.Config.WaveWidth - 1))) = WaveModel.Config.FrameColorIndex;
+                    *(pBits + (stride * i)) = WaveModel.Config.FrameColorIndex;
+                    *(pBits + (stride * i + (WaveModel.Config.WaveWidth - 1))) = WaveModel.Config.FrameColorIndex;
                 }
 
                 // The whole bitmap is marked dirty because every pixel is rewritten on each call.
@@ -2137,41 +2137,41 @@ namespace Volt.Models
             }
 
             // 目標値に対する現在のラウドネスの比率を求める
-            float sa = Utility.GetGain(this.LoudnessDecibel) / Utility.GetGain(WaveModel.Config.TargetLoudnessDecibel);
-            if (sa >= 1)
+            float ratio = Utility.GetGain(this.LoudnessDecibel) / Utility.GetGain(WaveModel.Config.TargetLoudnessDecibel);
+            if (ratio >= 1)
             {
                 return Color.FromArgb(255, 255, 0, 0);
             }
-            if (sa < 0.001f)  // 無音又はそれに近い場合は青色
+            if (ratio < 0.001f)  // 無音又はそれに近い場合は青色
             {
                 return Color.FromArgb(255, 0, 0, 255);
             }
             else  // 目標値に近づくにつれて青から緑、黄を経て赤へ移り変わる
             {
-                // The colour runs piecewise over quarters of sa. For example, 0.125 gives
+                // The colour runs piecewise over quarters of the ratio. For example, 0.125 gives
                 // (0,127,255), 0.375 gives (0,255,127), 0.625 gives (127,255,0) and 0.875 gives
                 // (255,127,0).
                 byte R = 0;
                 byte G = 0;
                 byte B = 0;
-                if (sa > 0.75)
+                if (ratio > 0.75)
                 { R = 255; }
-                else if (sa < 0.5)
+                else if (ratio < 0.5)
                 { R = 0; }
                 else
-                { R = (byte)(255 * ((sa - 0.5) / 0.25)); }
-                if (sa < 0.25)
-                { G = (byte)(1020 * sa); }
-                else if (sa > 0.75)
-                { G = (byte)((-1020 * sa) + 1020); }
+                { R = (byte)(255 * ((ratio - 0.5) / 0.25)); }
+                if (ratio < 0.25)
+                { G = (byte)(1020 * ratio); }
+                else if (ratio > 0.75)
+                { G = (byte)((-1020 * ratio) + 1020); }
                 else
                 { G = 255; }
-                if (sa > 0.5)
+                if (ratio > 0.5)
                 { B = 0; }
-                else if (sa < 0.25)
+                else if (ratio < 0.25)
                 { B = 255; }
                 else
-                { B = (byte)((-1020 * sa) + 510); }
+                { B = (byte)((-1020 * ratio) + 510); }
 
                 return Color.FromArgb(255, R, G, B);
             }
