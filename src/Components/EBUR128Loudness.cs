@@ -163,8 +163,7 @@ namespace Volt.Components
             double z = 0.0;
             foreach (float item in buf)
             {
-                var f = (float)item;
-                z += (f * f);
+                z += (item * item);
             }
             return (float)z / buf.Count;
         }

@@ -825,7 +825,7 @@ namespace Volt.Components
                 loudness.ProcessSamples(buffer, readSize / (model.ChannelCount * 4));
 
 
-                ((BackgroundWorker)sender).ReportProgress((int)(((double)xIndex / (double)WaveModel.Config.WaveWidth) * 100), model);
+                ((BackgroundWorker)sender).ReportProgress((int)(((double)xIndex / WaveModel.Config.WaveWidth) * 100), model);
             }
 
 
@@ -954,15 +954,15 @@ namespace Volt.Components
                 // 분석Model 임시 컨테이너에 값이 있으면
                 if (_analyzeTempModels.Any())
                 {
-                    var tExp = _analyzeWorkers.Where(x => x.IsBusy == false);
+                    var freeWorkers = _analyzeWorkers.Where(x => x.IsBusy == false);
 
 
                     // WaveWorker 빈 것이 있으면
-                    if (tExp.Any())
+                    if (freeWorkers.Any())
                     {
                         // Only one queued model is started per completion, because one worker has
                         // just become free.
-                        tExp.First().RunWorkerAsync(_analyzeTempModels.First());
+                        freeWorkers.First().RunWorkerAsync(_analyzeTempModels.First());
 
                         _analyzeTempModels.RemoveAt(0);
                     }
