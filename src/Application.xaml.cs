@@ -75,12 +75,10 @@ namespace Volt
 
             // Arguments
             string source = Path.GetFullPath(args[0]);
-            // Despite the name, true means the source is a directory and false means a single
-            // file; the processing branch below relies on this.
-            bool exist = true;
+            bool isDirectory = true;
             if (File.Exists(source))
             {
-                exist = false;
+                isDirectory = false;
             }
             else if (!Directory.Exists(source))
             {
@@ -155,7 +153,7 @@ namespace Volt
             Utility.WriteConsole("Process start...");
             int total = 0;
             int result = 0;
-            if (!exist)
+            if (!isDirectory)
             {
                 if (this.ProcessFile(1, source, destination, targetLoudness))
                 {
@@ -180,7 +178,7 @@ namespace Volt
             if (total != 0)
             {
                 // Only reached with total above zero, so the division never divides by zero.
-                Utility.WriteConsole("[Success Rate]:" + ((float)result / (float)total * 100.0f).ToString("0.0") + "% (" + result + " / " + total + ")");
+                Utility.WriteConsole("[Success Rate]:" + ((float)result / total * 100.0f).ToString("0.0") + "% (" + result + " / " + total + ")");
             }
             else
             {
