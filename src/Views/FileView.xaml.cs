@@ -1043,12 +1043,12 @@ namespace Volt.Views
             // both, so their 4 dB difference is kept.
             if (keepRelations == true)
             {
-                float beforeDecibel = SelectedModels.Select(x => (x.GetMaxGainDecibel() - x.GainDecibel)).Min();
+                float minHeadroomDecibel = SelectedModels.Select(x => (x.GetMaxGainDecibel() - x.GainDecibel)).Min();
 
                 foreach (WaveModel model in SelectedModels)
                 {
                     var dB = model.GainDecibel;
-                    model.SetGainDecibel(model.GainDecibel + beforeDecibel, false);
+                    model.SetGainDecibel(model.GainDecibel + minHeadroomDecibel, false);
 
                     if (dB != model.GainDecibel)
                     {
@@ -1293,7 +1293,7 @@ namespace Volt.Views
                 case NormalizeTypes.All:
                     {
                         //beforeDbを記憶
-                        var oldDbs0 = new List<float>();
+                        var beforeDbs = new List<float>();
 
                         //すべての平均Loudnessの一番小さいモデルを基準
                         var baseModel = Models.OrderBy(x => x.GetLoudnessBase()).First();
@@ -1301,9 +1301,9 @@ namespace Volt.Views
 
                         foreach (var model in Models)
                         {
-                            // oldDbs0 is filled in Models order and read back by index in the
+                            // beforeDbs is filled in Models order and read back by index in the
                             // second loop, so Models must not change between the loops.
-                            oldDbs0.Add(model.GainDecibel);
+                            beforeDbs.Add(model.GainDecibel);
 
                             //Loudnessをターゲットにあわせる
                             model.SetGainDecibel(baseLoudness - model.GetLoudnessBase(), true);
@@ -1318,10 +1318,10 @@ namespace Volt.Views
                         {
                             model.SetGainDecibel(model.GainDecibel + gainRelative, false);
 
-                            if (oldDbs0[index] != model.GainDecibel)
+                            if (beforeDbs[index] != model.GainDecibel)
                             {
                                 models.Add(model);
-                                oldDbs.Add(oldDbs0[index]);
+                                oldDbs.Add(beforeDbs[index]);
                                 newDbs.Add(model.GainDecibel);
                             }
 
@@ -1331,9 +1331,6 @@ namespace Volt.Views
                     break;
                 case NormalizeTypes.AllToTarget:
                     {
-                        //すべての平均Loudnessの一番大きいモデルを基準
-                        var baseModel = Models.Select(x => x.GetLoudnessBase()).Max();
-
                         foreach (var model in Models)
                         {
                             var oldDb = model.GainDecibel;
@@ -1351,9 +1348,6 @@ namespace Volt.Views
                     break;
                 case NormalizeTypes.AllToReference:
                     {
-                        //すべての平均Loudnessの一番大きいモデルを基準
-                        var baseModel = Models.Select(x => x.GetLoudnessBase()).Max();
-
                         foreach (var model in Models)
                         {
                             var oldDb = model.GainDecibel;
